@@ -6,7 +6,7 @@ using System.Linq;
 
 namespace Garretor.LanBuses
 {
-    public abstract class NodeBase<TNode, TNodeInfo> : INode
+    public abstract class NodeBase<TNode, TNodeInfo> : INode, INode<TNode>
         where TNode : NodeBase<TNode, TNodeInfo>
         where TNodeInfo : NodeInfo
     {
