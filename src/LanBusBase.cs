@@ -101,6 +101,7 @@ namespace Garretor.LanBuses
         {
             if (!CurrentNode.IsMaster)
             {
+                _timeSyncTimer?.Dispose();
                 _timeSyncTimer = new Timer(TimeSyncCallback);
                 _timeSyncTimer.Change(50, Config.TimeSyncFrequency * 1000);
             }
@@ -311,7 +312,10 @@ namespace Garretor.LanBuses
         protected abstract Task<bool> SendMethodAsync(PacketSend packet, bool includeSender = false);
         protected abstract Task<bool> SendToMethodAsync(PacketSend packet, TNode tagNode);
 
-        public abstract void Stop();
+        public virtual void Stop()
+        {
+            _timeSyncTimer?.Dispose();
+        }
     }
 
     internal struct LanBusHeader

@@ -119,6 +119,7 @@ namespace Garretor.LanBuses
         public override void Stop()
         {
             _udpClient?.Close();
+            base.Stop();
         }
     }
 }
