@@ -146,7 +146,7 @@ namespace Garretor.LanBuses
 
                         if (!await SendToMethodAsync(packet, MasterNode))
                         {
-                            _timeSyncs.TryRemove(timeSync.MessageId, out var timeSyncTmp);
+                            _timeSyncs.TryRemove(timeSync.MessageId, out _);
                             _logger?.LogInformation("设置系统时间失败,失败原因:发送时间请求失败");
                             return false;
                         }
@@ -175,7 +175,7 @@ namespace Garretor.LanBuses
                         }
                         else //无效的响应
                         {
-                            _timeSyncs.TryRemove(timeSync.MessageId, out var timeSyncTmp);
+                            _timeSyncs.TryRemove(timeSync.MessageId, out _);
                             _logger?.LogInformation($"设置系统时间失败,失败原因:接收时间响应失败");
                             return false;
                         }
@@ -283,14 +283,13 @@ namespace Garretor.LanBuses
         private static LanBusHeader UnpackingHeaderDefine(PacketReceive<TNode> packet)
         {
             packet.Seek(0, System.IO.SeekOrigin.Begin);
-            PacketType packetType = (PacketType)(byte)packet.ReadByte();
+            PacketType packetType = (PacketType)packet.ReadByte();
             packet.Header1Length = HeaderDefineLength;
             packet.DataLength = packet.PacketLength - packet.Header1Length - packet.Header2Length;
-            var header = new LanBusHeader()
+            return new LanBusHeader()
             {
                 PacketType = packetType
             };
-            return header;
         }
 
         /// <summary>
